@@ -30,10 +30,6 @@ namespace Renderer.Core
         private DisplayMode _objDisplayMode = new();
         private CreateFlags _objCreateFlags = new();
         private Direct3D? _objRenderDirect3D = null;
-        private static readonly SharpDX.Direct3D9.Format D3DFormatYV12 = D3DX.MakeFourCC(
-                (byte)'Y', (byte)'V', (byte)'1', (byte)'2');
-        private static readonly SharpDX.Direct3D9.Format D3DFormatNV12 = D3DX.MakeFourCC(
-                (byte)'N', (byte)'V', (byte)'1', (byte)'2');
         private System.Windows.Int32Rect _objImageSourceRect = new();
         private int _nVideoWidth = 0;
         private int _nVideoHeight = 0;
@@ -275,7 +271,7 @@ namespace Renderer.Core
                 // size changes.
                 if (_objRenderDevice9Ex == null)
                 {
-                    var pp = new PresentParameters
+                    var pp = new SharpDX.Direct3D9.PresentParameters
                     {
                         Windowed = true,
                         SwapEffect = SharpDX.Direct3D9.SwapEffect.Discard,
@@ -425,55 +421,6 @@ namespace Renderer.Core
         }
 
         /// <summary>
-        /// Maps a frame format to a Direct3D 9 format; formats with no case end at the RGB24
-        /// default.
-        /// </summary>
-        private static SharpDX.Direct3D9.Format ConvertToD3D(FrameFormat format)
-        {
-            try
-            {
-                switch (format)
-                {
-                    case FrameFormat.YV12:
-                        return D3DFormatYV12;
-
-                    case FrameFormat.NV12:
-                        return D3DFormatNV12;
-
-                    case FrameFormat.YUY2:
-                        return SharpDX.Direct3D9.Format.Yuy2;
-
-                    case FrameFormat.UYVY:
-                        // The four characters are packed low byte first, in the same order as
-                        // MakeFourCC.
-                        return (SharpDX.Direct3D9.Format)((int)'U' | (int)'Y' << 8 | (int)'V' << 16 | (int)'Y' << 24);
-
-                    case FrameFormat.RGB15:
-                        return SharpDX.Direct3D9.Format.X1R5G5B5;
-
-                    case FrameFormat.RGB16:
-                        return SharpDX.Direct3D9.Format.R5G6B5;
-
-                    case FrameFormat.RGB32:
-                        return SharpDX.Direct3D9.Format.X8R8G8B8;
-
-                    case FrameFormat.ARGB32:
-                        return SharpDX.Direct3D9.Format.A8R8G8B8;
-
-                    case FrameFormat.RGB24:
-                        return SharpDX.Direct3D9.Format.R8G8B8;
-                }
-            }
-            catch (Exception xe)
-            {
-                ExceptionHelper.ExceptionParser(false, ref xe, true);
-            }
-
-            // default is RGB24 so that this method is always effective.
-            return SharpDX.Direct3D9.Format.R8G8B8;
-        }
-
-        /// <summary>
         /// A format counts as supported only when the adapter can make a surface in that format and
         /// convert it to the display mode's format; a missing Direct3D object means unsupported.
         /// </summary>
@@ -522,7 +469,7 @@ namespace Renderer.Core
                 InitD3D(_nAdapterID);
 
                 // Calculate the YUV format.
-                SharpDX.Direct3D9.Format nD3DFormat = ConvertToD3D(nFrameFormat);
+                SharpDX.Direct3D9.Format nD3DFormat = D3DHelper.ConvertToD3D(nFrameFormat);
 
                 // Check if the YUV format is supported.
                 if (!CheckFormatEx(nD3DFormat, _nAdapterID, in _objRenderDirect3D, in _objDisplayMode))

@@ -1230,33 +1230,6 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
 
     #endregion
 
-    #region Check
-
-    private static bool CheckFormatEx(Format nD3DFormat, int nAdapterID, in Direct3D objRenderDirect3D, in DisplayMode objDisplayMode)
-    {
-        try
-        {
-            if (objRenderDirect3D == null)
-            {
-                return false;
-            }
-
-            bool bIsAvailable1 = objRenderDirect3D.CheckDeviceFormat(nAdapterID, DeviceType.Hardware, objDisplayMode.Format, Usage.None, ResourceType.Surface, nD3DFormat);
-            bool bIsAvailable2 = objRenderDirect3D.CheckDeviceFormatConversion(nAdapterID, DeviceType.Hardware, nD3DFormat, objDisplayMode.Format);
-            // The format must be usable as a surface and also convertible to the display format,
-            // because frames reach the screen through StretchRectangle.
-            return bIsAvailable1 & bIsAvailable2;
-        }
-        catch (Exception objExp)
-        {
-            ExceptionHelper.ExceptionParser(false, ref objExp, true);
-        }
-
-        return false;
-    }
-
-    #endregion
-
     #endregion
 
     #region 杂项
