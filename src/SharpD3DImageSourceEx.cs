@@ -319,9 +319,7 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
 
                     int nSize = 0;
                     IntPtr ptrSrc2 = ptrBuffer;
-                    // In C#, + binds tighter than >>, so this reads as (h*p + h*p) >> 1. With h =
-                    // 1080 and p = 2048 that is (2211840 + 2211840) >> 1 = 2211840 bytes.
-                    nSize = _nVideoHeight * nPitch + _nVideoHeight * nPitch >> 1;
+                    nSize = _nVideoHeight * nPitch + (_nVideoHeight * nPitch >> 1);
                     Interop.Memcpy(ptrDest, ptrSrc2, nSize);
                     break;
                 default:
@@ -1208,12 +1206,7 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
             this.Lock();
             try
             {
-                // The dirty rectangle is one pixel narrower than the image, and the width is put
-                // back right after, so the stored rectangle keeps the full image width. For a
-                // 1920-wide image the rectangle passed is 1919 wide.
-                _objImageSourceRect.Width -= 1;
                 this.AddDirtyRect(_objImageSourceRect);
-                _objImageSourceRect.Width += 1;
             }
             catch (Exception objExp)
             {
