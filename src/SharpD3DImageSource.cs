@@ -48,8 +48,9 @@ namespace Renderer.Core
                     || _objD3DTexture11 == null)
                     return false;
 
-                // The wrapper only borrows the decoder's texture pointer for the copy; disposing
-                // it at the end of the using block releases the reference that this wrapper holds.
+                // The wrapper takes no reference of its own, so one is taken first; disposing it at
+                // the end of the using block releases only that one, and the decoder keeps its own.
+                System.Runtime.InteropServices.Marshal.AddRef(ptrD3D11TextureFromFFmpeg);
                 using (var texSrc = new Texture2D(ptrD3D11TextureFromFFmpeg))
                     _objDeviceContext11.CopyResource(texSrc, _objD3DTexture11);
 
@@ -89,6 +90,8 @@ namespace Renderer.Core
                 SafeRelease(_objDeviceContext11);
 
                 SafeRelease(_objRenderDevice11);
+
+                SafeRelease(_objRenderDirect3D);
 
                 _sharedTextureHandle = IntPtr.Zero;
             }
@@ -173,6 +176,8 @@ namespace Renderer.Core
             {
                 SafeRelease(_objD3DInputSurface9);
 
+                SafeRelease(_objD3DTexture9);
+
                 SafeRelease(_objRenderTargetView11);
 
                 SafeRelease(_objD3DTexture11);
@@ -201,9 +206,10 @@ namespace Renderer.Core
         }
 
         /// <summary>
-        /// Builds a shared Direct3D 11 texture of the decoded size and a Direct3D 9 render-target
-        /// texture whose surface becomes the D3DImage back buffer. Returns false on a non-positive
-        /// size, a missing shared handle, a missing surface or any exception.
+        /// Builds a shared Direct3D 11 texture of the decoded size and opens it by its shared handle
+        /// as a Direct3D 9 render-target texture whose surface becomes the D3DImage back buffer.
+        /// Returns false on a non-positive size, a missing shared handle, a missing surface or any
+        /// exception.
         /// </summary>
         private bool ResetHardwareSource(int nImageViewWidth, int nImageViewHeight, int nFFmpegDecodedWidth, int nFFmpegDecodedHeight)
         {
@@ -213,7 +219,7 @@ namespace Renderer.Core
                 // Old textures must go before new ones of another size are made.
                 ReleaseResourceButNoReleaseDirect3D();
 
-                if (_objRenderDevice11 == null)
+                if (_objRenderDevice11 == null || _objRenderDevice11.IsDisposed)
                 {
                     // The device is made on the first adapter with BGRA support; this matches the
                     // B8G8R8A8 texture format below.
@@ -264,12 +270,12 @@ namespace Renderer.Core
                     return false;
                 }
 
-                if (_objDirect3D9Ex == null)
+                if (_objDirect3D9Ex == null || _objDirect3D9Ex.IsDisposed)
                     _objDirect3D9Ex = new Direct3DEx();
 
-                // The Direct3D 9Ex device is made once; later resets reuse it even when the video
-                // size changes.
-                if (_objRenderDevice9Ex == null)
+                // The Direct3D 9Ex device is made again only after ReleaseDirect3D; later resets
+                // reuse it even when the video size changes.
+                if (_objRenderDevice9Ex == null || _objRenderDevice9Ex.IsDisposed)
                 {
                     var pp = new SharpDX.Direct3D9.PresentParameters
                     {
@@ -298,8 +304,9 @@ namespace Renderer.Core
                     nFFmpegDecodedHeight,
                     1,
                     SharpDX.Direct3D9.Usage.RenderTarget,
-                    _objDirect3D9Ex.GetAdapterDisplayMode(0).Format,
-                    Pool.Default
+                    SharpDX.Direct3D9.Format.A8R8G8B8,
+                    Pool.Default,
+                    ref _sharedTextureHandle
                 );
 
                 if (_objD3DTexture9 == null)

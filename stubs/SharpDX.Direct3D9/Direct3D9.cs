@@ -179,6 +179,8 @@ namespace SharpDX.Direct3D9
     {
         public Texture(Device device, int width, int height, int levelCount, Usage usage, Format format, Pool pool) => throw Direct3D9Unavailable.Error();
 
+        public Texture(Device device, int width, int height, int levelCount, Usage usage, Format format, Pool pool, ref IntPtr sharedHandle) => throw Direct3D9Unavailable.Error();
+
         public Surface GetSurfaceLevel(int level) => throw Direct3D9Unavailable.Error();
     }
 }
