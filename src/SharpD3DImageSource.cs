@@ -50,9 +50,17 @@ namespace Renderer.Core
 
                 // The wrapper takes no reference of its own, so one is taken first; disposing it at
                 // the end of the using block releases only that one, and the decoder keeps its own.
+                // The copy runs on the decoder's device, which owns the source: the shared texture is
+                // opened there and the copy flushed before the image is marked dirty. texSrc releases
+                // the Device it hands out; the context and the opened texture are released here.
                 System.Runtime.InteropServices.Marshal.AddRef(ptrD3D11TextureFromFFmpeg);
                 using (var texSrc = new Texture2D(ptrD3D11TextureFromFFmpeg))
-                    _objDeviceContext11.CopyResource(texSrc, _objD3DTexture11);
+                using (var objDecoderContext11 = texSrc.Device.ImmediateContext)
+                using (var texShared = texSrc.Device.OpenSharedResource<Texture2D>(_sharedTextureHandle))
+                {
+                    objDecoderContext11.CopyResource(texSrc, texShared);
+                    objDecoderContext11.Flush();
+                }
 
                 // Marks the image dirty so WPF composes the new frame from the shared surface.
                 RenderHardwareDecodeBackBufferEx();
