@@ -59,8 +59,8 @@ namespace Renderer.Core.Imaging
                 case PixelAlignmentType.Y16:
                 {
                     IntPtr dest = result.Planes[0];
-                    // The start is located with the pitch, but the loop below steps by Width*2.
-                    // The two agree only when the source rows carry no padding.
+                    // The start and each row step use the pitch, so row padding in either image
+                    // is skipped.
                     IntPtr input = source.Planes[0] + (cropArea.Y * source.Pitches[0]) + (cropArea.X * 2);
 
                     for (int i = 0; i < cropArea.Height; i++)
@@ -70,8 +70,8 @@ namespace Renderer.Core.Imaging
                             input,
                             cropArea.Width * 2);
 
-                        dest += cropArea.Width * 2;
-                        input += source.Width * 2;
+                        dest += result.Pitches[0];
+                        input += source.Pitches[0];
                     }
 
                     break;
@@ -222,9 +222,9 @@ namespace Renderer.Core.Imaging
 
                     dest = result.Planes[1];
                     // The interleaved chroma plane has half as many rows as luma but each row is a
-                    // full Width of bytes. The row offset uses Y*Width/2, so Y 20 and Width 640
-                    // give 6400, while X is taken as a byte count of the interleaved pairs.
-                    input = source.Planes[1] + (cropArea.Y * source.Width / 2) + cropArea.X;
+                    // full Width of bytes. The row is Y/2, so Y 21 and Width 640 give 6400, and X
+                    // rounds down to the start of its U,V pair, as the planar cases round down.
+                    input = source.Planes[1] + (cropArea.Y / 2 * source.Width) + (cropArea.X / 2 * 2);
 
                     for (int i = 0; i < cropArea.Height / 2; i++)
                     {
@@ -362,8 +362,8 @@ namespace Renderer.Core.Imaging
                             input,
                             cropArea.Width * 3);
 
-                        dest += cropArea.Width * 3;
-                        input += source.Width * 3;
+                        dest += result.Pitches[0];
+                        input += source.Pitches[0];
                     }
 
                     break;
@@ -372,8 +372,7 @@ namespace Renderer.Core.Imaging
                 case PixelAlignmentType.BGRA:
                 {
                     IntPtr dest = result.Planes[0];
-                    // Four bytes per pixel; the offset uses the pitch but the loop advances by
-                    // Width*4.
+                    // Four bytes per pixel; the offset and the loop both use the pitch.
                     IntPtr input = source.Planes[0] + (cropArea.Y * source.Pitches[0]) + (cropArea.X * 4);
 
                     for (int i = 0; i < cropArea.Height; i++)
@@ -383,8 +382,8 @@ namespace Renderer.Core.Imaging
                             input,
                             cropArea.Width * 4);
 
-                        dest += cropArea.Width * 4;
-                        input += source.Width * 4;
+                        dest += result.Pitches[0];
+                        input += source.Pitches[0];
                     }
 
                     break;
@@ -402,8 +401,8 @@ namespace Renderer.Core.Imaging
                             input,
                             cropArea.Width * 4);
 
-                        dest += cropArea.Width * 4;
-                        input += source.Width * 4;
+                        dest += result.Pitches[0];
+                        input += source.Pitches[0];
                     }
 
                     break;
