@@ -186,6 +186,10 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
             _objFrameFormat = nFrameFormat;
             _nVideoWidth = nVideoWidth;
             _nVideoHeight = nVideoHeight;
+            _bIsHardwareDecode = bIsHardwareDecode;
+            // The copy sizes belong to the old surface, so the next software frame works them out
+            // again.
+            _nStreamYWidth = 0;
 
             _nYSize = nVideoWidth * nVideoHeight;
             switch (nFrameFormat)
@@ -235,7 +239,7 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
         {
             // When the front buffer comes back, the back buffer is bound again. The hardware path
             // binds the input surface, and the software path binds the texture surface.
-            if ((IsFrontBufferAvailable == false) || (_objD3DTextureSurface == null))
+            if ((IsFrontBufferAvailable == false) || ((_bIsHardwareDecode ? _objD3DInputSurface : _objD3DTextureSurface) == null))
             {
                 return;
             }
@@ -434,6 +438,9 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
             // The texture format comes from adapter 0's display mode on the decoder's Direct3D
             // object.
             _objD3DTexture = new Texture(objD3D9DeviceFromFFmpeg, nFFmpegDecodedWidth, nFFmpegDecodedHeight, 1, Usage.RenderTarget, objFFmpegD3D9.GetAdapterDisplayMode(0).Format, Pool.Default);
+            // The Direct3D property hands back a COM reference of its own, released once the format
+            // has been read.
+            objFFmpegD3D9.Dispose();
             if (_objD3DTexture == null)
             {
                 return bIsAvailable;
@@ -1072,7 +1079,7 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
     {
         try
         {
-            SafeRelease(_objRenderDirect3D);
+            SafeRelease(ref _objRenderDirect3D);
         }
         catch (Exception objExp)
         {
@@ -1087,10 +1094,10 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
     {
         try
         {
-            SafeRelease(_objD3DInputSurface);
-            SafeRelease(_objD3DTextureSurface);
-            SafeRelease(_objD3DTexture);
-            SafeRelease(_objRenderDevice);
+            SafeRelease(ref _objD3DInputSurface);
+            SafeRelease(ref _objD3DTextureSurface);
+            SafeRelease(ref _objD3DTexture);
+            SafeRelease(ref _objRenderDevice);
         }
         catch (Exception objExp)
         {
@@ -1281,14 +1288,14 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
         }
     }
 
-    private void SafeRelease(IDisposable item)
+    private void SafeRelease<T>(ref T item) where T : class, IDisposable
     {
         try
         {
             if (item != null)
             {
-                // Setting item to null clears only this parameter. The caller's field keeps its
-                // reference.
+                // Setting item to null clears the caller's field, so no later call reaches the
+                // released object.
                 item?.Dispose();
                 item = null;
             }
