@@ -294,7 +294,7 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
             {
                 case FrameFormat.YV12:
                     // 如果视频宽高比与窗口相同，则视频数据可以直接拷贝到窗口缓冲区
-                    if (nPitch >= _nVideoWidth)
+                    if (nPitch == _nVideoWidth)
                     {
                         // This single copy expects the source to hold Y, V and U tightly packed in
                         // that order, with total size Y + 2*UV.
@@ -305,39 +305,63 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
                     int nCopySize = 0;
                     IntPtr ptrSrc = ptrBuffer;
 
-                    nCopySize = _nVideoHeight * nPitch;
-                    Interop.Memcpy(ptrDest, ptrSrc, nCopySize);
+                    // Otherwise each tightly packed row goes to the start of its surface row: the
+                    // luma rows at the pitch, then the V and U rows at half of it.
+                    nCopySize = Math.Min(_nVideoWidth, nPitch);
+                    for (int nIndex = 0; nIndex < _nVideoHeight; nIndex++)
+                    {
+                        Interop.Memcpy(ptrDest, ptrSrc, nCopySize);
+                        ptrDest += nPitch;
+                        ptrSrc += _nVideoWidth;
+                    }
 
-                    ptrDest += nCopySize;
-                    ptrSrc += nCopySize;
                     nCopySize = nCopySize >> 1;
-                    Interop.Memcpy(ptrDest, ptrSrc, nCopySize);
+                    for (int nIndex = 0; nIndex < _nUVHeight * 2; nIndex++)
+                    {
+                        Interop.Memcpy(ptrDest, ptrSrc, nCopySize);
+                        ptrDest += nPitch >> 1;
+                        ptrSrc += _nUVWidth;
+                    }
                     break;
                 case FrameFormat.NV12:
                     // 如果视频宽高比与窗口相同，则视频数据可以直接拷贝到窗口缓冲区
-                    if (nPitch >= _nVideoWidth)
+                    if (nPitch == _nVideoWidth)
                     {
-                        Interop.Memcpy(ptrDest, ptrBuffer, _nYSize + _nUVSize);
+                        // Y, then the interleaved U and V samples, each a quarter of Y.
+                        Interop.Memcpy(ptrDest, ptrBuffer, _nYSize + _nUVSize + _nUVSize);
                         break;
                     }
 
                     int nSize = 0;
                     IntPtr ptrSrc2 = ptrBuffer;
-                    nSize = _nVideoHeight * nPitch + (_nVideoHeight * nPitch >> 1);
-                    Interop.Memcpy(ptrDest, ptrSrc2, nSize);
+                    // Otherwise each tightly packed row, the luma rows and then the interleaved
+                    // chroma rows, goes to the start of its surface row.
+                    nSize = Math.Min(_nVideoWidth, nPitch);
+                    for (int nIndex = 0; nIndex < _nVideoHeight + _nUVHeight; nIndex++)
+                    {
+                        Interop.Memcpy(ptrDest, ptrSrc2, nSize);
+                        ptrDest += nPitch;
+                        ptrSrc2 += _nVideoWidth;
+                    }
                     break;
                 default:
                     // 如果视频宽高比与窗口相同，则视频数据可以直接拷贝到窗口缓冲区
-                    if (nPitch >= _nVideoWidth)
+                    // Packed 4:2:2 rows hold Y, U and V together, two bytes per pixel.
+                    if (nPitch == _nVideoWidth * 2)
                     {
-                        Interop.Memcpy(ptrDest, ptrBuffer, _nYSize);
+                        Interop.Memcpy(ptrDest, ptrBuffer, _nYSize + _nUVSize + _nUVSize);
                         break;
                     }
 
                     int nCopySize1 = 0;
                     IntPtr ptrSrc1 = ptrBuffer;
-                    nCopySize1 = _nVideoHeight * nPitch;
-                    Interop.Memcpy(ptrDest, ptrSrc1, nCopySize1);
+                    nCopySize1 = Math.Min(_nVideoWidth * 2, nPitch);
+                    for (int nIndex = 0; nIndex < _nVideoHeight; nIndex++)
+                    {
+                        Interop.Memcpy(ptrDest, ptrSrc1, nCopySize1);
+                        ptrDest += nPitch;
+                        ptrSrc1 += _nVideoWidth * 2;
+                    }
                     break;
             }
 
@@ -828,27 +852,27 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
 
                     int nIndexU = 0;
                     int nIndexV = 0;
-                    // While both clamped sizes are positive, each step writes U then V for one
-                    // index.
+                    // While either clamped size is positive, each step writes U then V for one
+                    // index, and each chroma row of the minimum U width goes to its own surface row.
                     while (_nMinimumUSize > 0 || _nMinimumVSize > 0)
                     {
-                        if (_nMinimumUSize > 0 && nIndexU <= _nMinimumUSize)
+                        if (_nMinimumUSize > 0 && nIndexU < _nMinimumUSize)
                         {
                             Interop.Memcpy(ptrSurfaceBuffer, ptrUBuffer + nIndexU, 1);
                             ptrSurfaceBuffer += 1;
                         }
-                        else if (_nMinimumVSize > 0 && nIndexV <= _nMinimumVSize)
+                        else if (_nMinimumVSize > 0 && nIndexV < _nMinimumVSize)
                         {
                             Interop.Memcpy(ptrSurfaceBuffer, ptrVBuffer + nIndexV, 1);
                             ptrSurfaceBuffer += 1;
                         }
 
-                        if (_nMinimumVSize > 0 && nIndexV <= _nMinimumVSize)
+                        if (_nMinimumVSize > 0 && nIndexV < _nMinimumVSize)
                         {
                             Interop.Memcpy(ptrSurfaceBuffer, ptrVBuffer + nIndexV, 1);
                             ptrSurfaceBuffer += 1;
                         }
-                        else if (_nMinimumUSize > 0 && nIndexU <= _nMinimumUSize)
+                        else if (_nMinimumUSize > 0 && nIndexU < _nMinimumUSize)
                         {
                             Interop.Memcpy(ptrSurfaceBuffer, ptrUBuffer + nIndexU, 1);
                             ptrSurfaceBuffer += 1;
@@ -856,7 +880,14 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
 
                         nIndexU++;
                         nIndexV++;
-                        if (nIndexU > _nMinimumUSize && nIndexV > _nMinimumVSize)
+                        if ((_nMinimumUWidth > 0) && (nIndexU % _nMinimumUWidth == 0))
+                        {
+                            ptrUBuffer += _nStreamUWidth - _nMinimumUWidth;
+                            ptrVBuffer += _nStreamVWidth - _nMinimumUWidth;
+                            ptrSurfaceBuffer += nSurfaceYWidth - (_nMinimumUWidth << 1);
+                        }
+
+                        if (nIndexU >= _nMinimumUSize && nIndexV >= _nMinimumVSize)
                         {
                             break;
                         }
@@ -907,7 +938,7 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
             // 2. 逐行初始化位置（对齐的核心：每行末尾多余的 Padding 不参与 memcpy）
             for (int i = 0; i < _nVideoHeight; ++i)
             {
-                nRowBaseDstIdx = i * nSrcStride;
+                nRowBaseDstIdx = i * nSurfaceYWidth;
 
                 // 越界检查
                 if ((nCurrentDstIdx > nTotalBufEnd) || (nRowBaseDstIdx > nTotalBufEnd))
@@ -918,10 +949,10 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
                 // nSrcIdx 是视频帧原始内存偏移
                 // 注意：如果 YUV 输入缓冲是平面格式，我们需要手动重组 U/V
                 int nSrcIdx = i * _nVideoWidth;
-                // The chroma start offset for row i is i*width/4. Example: width 1920, row 10
-                // gives 4800.
-                int nSizeUIdx = i * _nVideoWidth / 2 / 2;
-                int nSizeVIdx = i * _nVideoWidth / 2 / 2;
+                // The chroma start offset for row i is i times the chroma width, half the video
+                // width in 4:2:2. Example: width 1920, row 10 gives 9600.
+                int nSizeUIdx = i * _nUVWidth;
+                int nSizeVIdx = i * _nUVWidth;
 
                 // 3. 创建指向当前行物理地址的指针，利用 IntPtr 的加法
                 IntPtr srcY = new IntPtr(ptrY0Buffer.ToInt64() + nSrcIdx);
@@ -930,7 +961,6 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
                 IntPtr dest = new IntPtr(ptrSurfaceBuffer.ToInt64() + nRowBaseDstIdx);
 
                 byte u = 0, v = 0;
-                int nLastUIdx = 0, nLastVIdx = 0;
 
                 // 4. 逐像素打包。0-1,2-3;4-5,6-7;...
                 for (int j = 0; j < _nVideoWidth / 2; ++j)
@@ -953,15 +983,10 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
                     // and 2/3 swaps pick those byte slots.
                     Marshal.WriteByte(new IntPtr(dest.ToInt64() + j * 4 + (bIsYUY2 ? 0 : 1)), y);
 
-                    // U is read again only on even j and V only on odd j. Between reads, the last
-                    // value is reused for the next pair.
-                    if (j % 2 == 0)
+                    // Each pair of pixels has its own U and V sample, at index j of the chroma row.
+                    if (nSizeUIdx + j < _nMinimumUSize)
                     {
-                        nLastUIdx += 1;
-                        if (nSizeUIdx > 0 && nSizeUIdx + nLastUIdx < _nMinimumUSize)
-                        {
-                            u = Marshal.ReadByte(new IntPtr(srcU.ToInt64() + nLastUIdx));
-                        }
+                        u = Marshal.ReadByte(new IntPtr(srcU.ToInt64() + j));
                     }
 
                     Marshal.WriteByte(new IntPtr(dest.ToInt64() + j * 4 + (bIsYUY2 ? 1 : 0)), u);
@@ -980,13 +1005,9 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
 
                     Marshal.WriteByte(new IntPtr(dest.ToInt64() + j * 4 + (bIsYUY2 ? 2 : 3)), y);
 
-                    if (j % 2 == 1)
+                    if (nSizeVIdx + j < _nMinimumVSize)
                     {
-                        nLastVIdx += 1;
-                        if (nSizeVIdx > 0 && nSizeVIdx + nLastVIdx < _nMinimumVSize)
-                        {
-                            v = Marshal.ReadByte(new IntPtr(srcV.ToInt64() + nLastVIdx));
-                        }
+                        v = Marshal.ReadByte(new IntPtr(srcV.ToInt64() + j));
                     }
 
                     Marshal.WriteByte(new IntPtr(dest.ToInt64() + j * 4 + (bIsYUY2 ? 3 : 2)), v);
