@@ -446,7 +446,7 @@ namespace Renderer.Core
                 if (objRenderDirect3D == null)
                     return false;
 
-                bool conv = objRenderDirect3D.CheckDeviceFormat(
+                bool bIsFormatAvailable = objRenderDirect3D.CheckDeviceFormat(
                         nAdapterID,
                         SharpDX.Direct3D9.DeviceType.Hardware,
                         objDisplayMode.Format,
@@ -454,13 +454,13 @@ namespace Renderer.Core
                         SharpDX.Direct3D9.ResourceType.Surface,
                         nD3DFormat);
 
-                bool f = objRenderDirect3D.CheckDeviceFormatConversion(
+                bool bIsConversionAvailable = objRenderDirect3D.CheckDeviceFormatConversion(
                         nAdapterID,
                         SharpDX.Direct3D9.DeviceType.Hardware,
                         nD3DFormat,
                         objDisplayMode.Format);
 
-                return conv && f;
+                return bIsFormatAvailable && bIsConversionAvailable;
             }
             catch (Exception xe)
             {
