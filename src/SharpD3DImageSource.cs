@@ -1,5 +1,4 @@
 using System;
-using SharpDX;
 using SharpDX.DXGI;
 using SharpDX.Direct3D9;
 using System.Windows;
@@ -66,13 +65,6 @@ namespace Renderer.Core
                 RenderHardwareDecodeBackBufferEx();
 
                 return true;
-            }
-            catch (SharpDXException exe)
-            {
-                var tempException = exe as Exception;
-
-                ExceptionHelper.ExceptionParser(false, ref tempException, true);
-                return false;
             }
             catch (Exception xe)
             {
@@ -342,14 +334,6 @@ namespace Renderer.Core
                 _objSurfaceRawRectangle = new RawRectangle(0, 0, nFFmpegDecodedWidth, nFFmpegDecodedHeight);
 
                 bIsSuccess = true;
-            }
-            catch (SharpDXException exe)
-            {
-                var tempException = exe as Exception;
-
-                ExceptionHelper.ExceptionParser(false, ref tempException, true);
-
-                bIsSuccess = false;
             }
             catch (Exception xe)
             {
