@@ -153,7 +153,7 @@ public static class D3DHelper
                 case FrameFormat.UYVY:
                     // The four characters are packed low byte first, in the same order as
                     // MakeFourCC.
-                    return (SharpDX.Direct3D9.Format)((int)'U' | (int)'Y' << 8 | (int)'V' << 16 | (int)'Y' << 24);
+                    return (SharpDX.Direct3D9.Format)('U' | 'Y' << 8 | 'V' << 16 | 'Y' << 24);
 
                 case FrameFormat.RGB15:
                     return SharpDX.Direct3D9.Format.X1R5G5B5;
