@@ -35,7 +35,7 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
     #region 公共方法
 
     /// <summary>
-    /// 【增强版】选择最优适配器并初始化
+    /// 选择最优适配器并初始化
     /// </summary>
     /// <param name="nFrameFormat"></param>
     /// <param name="sErrorCodeLine"></param>
