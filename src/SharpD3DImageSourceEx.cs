@@ -738,12 +738,6 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
     }
 
     /// <summary>
-    /// This rounds value up to the next multiple of alignment, and alignment must be a power of
-    /// two. AlignUp(3838, 4) = 3840, and AlignUp(3840, 4) = 3840.
-    /// </summary>
-    private int AlignUp(int value, int alignment) => (value + alignment - 1) & ~(alignment - 1);
-
-    /// <summary>
     /// 决定是否需要安全键（Stride 垫）的逻辑判断
     /// </summary>
     /// <param name="bIsEqualWidthHeight"></param>
@@ -924,18 +918,12 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
     {
         try
         {
-            // 1. 确定宽距（每一行实际占用的字节数）
-            // YUY2/UYVY 每个像素 2 字节。nVideoWidth * 2 是有效数据宽度
-            int nAlign = 4;
-            // 必须 4 字节对齐
-            int nSrcStride = AlignUp(_nVideoWidth * 2, nAlign);
-
             // 总缓冲区大小
             int nTotalBufEnd = nSurfaceYWidth * _nVideoHeight;
             int nCurrentDstIdx = 0;
             int nRowBaseDstIdx = 0;
 
-            // 2. 逐行初始化位置（对齐的核心：每行末尾多余的 Padding 不参与 memcpy）
+            // 逐行初始化位置（对齐的核心：每行末尾多余的 Padding 不参与 memcpy）
             for (int i = 0; i < _nVideoHeight; ++i)
             {
                 nRowBaseDstIdx = i * nSurfaceYWidth;
@@ -954,7 +942,7 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
                 int nSizeUIdx = i * _nUVWidth;
                 int nSizeVIdx = i * _nUVWidth;
 
-                // 3. 创建指向当前行物理地址的指针，利用 IntPtr 的加法
+                // 创建指向当前行物理地址的指针，利用 IntPtr 的加法
                 IntPtr srcY = new IntPtr(ptrY0Buffer.ToInt64() + nSrcIdx);
                 IntPtr srcU = new IntPtr(ptrUBuffer.ToInt64() + nSizeUIdx);
                 IntPtr srcV = new IntPtr(ptrVBuffer.ToInt64() + nSizeVIdx);
@@ -962,7 +950,7 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
 
                 byte u = 0, v = 0;
 
-                // 4. 逐像素打包。0-1,2-3;4-5,6-7;...
+                // 逐像素打包。0-1,2-3;4-5,6-7;...
                 for (int j = 0; j < _nVideoWidth / 2; ++j)
                 {
                     byte y = 0;
