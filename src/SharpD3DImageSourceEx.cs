@@ -889,16 +889,10 @@ public class SharpD3DImageSourceEx : D3DImage, IDisposable
 
                     break;
                 case FrameFormat.YUY2:
-                    {
-                        bool bIsYUY2 = true;
-                        RenderYUY2OrUYVY(bIsYUY2, in nSurfaceYWidth, ptrY0Buffer, ptrUBuffer, ptrY1Buffer, ptrVBuffer, ref ptrSurfaceBuffer);
-                    }
+                    RenderYUY2OrUYVY(bIsYUY2: true, in nSurfaceYWidth, ptrY0Buffer, ptrUBuffer, ptrY1Buffer, ptrVBuffer, ref ptrSurfaceBuffer);
                     break;
                 case FrameFormat.UYVY:
-                    {
-                        bool bIsYUY2 = false;
-                        RenderYUY2OrUYVY(bIsYUY2, in nSurfaceYWidth, ptrY0Buffer, ptrUBuffer, ptrY1Buffer, ptrVBuffer, ref ptrSurfaceBuffer);
-                    }
+                    RenderYUY2OrUYVY(bIsYUY2: false, in nSurfaceYWidth, ptrY0Buffer, ptrUBuffer, ptrY1Buffer, ptrVBuffer, ref ptrSurfaceBuffer);
                     break;
                 default:
                     break;
